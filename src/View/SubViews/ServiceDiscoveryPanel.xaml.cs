@@ -1,0 +1,17 @@
+using System.ServiceProcess;
+using System.Windows;
+using Syncfusion.UI.Xaml.Grid;
+using ServiceCredentials.Helpers;
+using ServiceCredentials.Services;
+using ServiceCredentials.ViewModel.Services;
+
+namespace ServiceCredentials.View.SubViews;
+
+public partial class ServiceDiscoveryPanel
+{
+    public ServiceDiscoveryPanel()
+    {
+        // ServicesGrid and ServiceOperationLog stay null until this call creates them.
+        InitializeComponent();
+    }
+}

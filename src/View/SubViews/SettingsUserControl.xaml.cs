@@ -1,0 +1,22 @@
+using System.DirectoryServices.AccountManagement;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using ServiceCredentials.Model;
+using ServiceCredentials.Presistence;
+using ServiceCredentials.Services;
+using ServiceCredentials.ViewModel.Vmmenu;
+
+namespace ServiceCredentials.View.SubViews;
+
+/// <summary>
+/// Interaction logic for SettingsUserControl.xaml
+/// </summary>
+public partial class SettingsUserControl
+{
+    public SettingsUserControl()
+    {
+        // tabControl stays null until this call builds the XAML; configure tabs after it.
+        InitializeComponent();
+    }
+}
