@@ -113,6 +113,9 @@ namespace ServiceCredentials
                 DbLocation = userSettingsConfig.GetConnectionString("SqliteConnection")!;
             }
 
+            // The licence and update calls go to the vendor server named in settings.json.
+            VersionUtils.ServerAddress = config?["VendorServer"] ?? VersionUtils.ServerAddress;
+
             // The context and its options are both scoped. Singletons must create a scope to get a
             // context, or they resolve one from the root provider and keep it for the app's
             // lifetime.
@@ -127,6 +130,7 @@ namespace ServiceCredentials
 
             // Services
             services.AddSingleton<ComputerService>().
+                AddSingleton<NetworkConnectionManager>().
                 AddSingleton<ServiceScanner>().
                 AddSingleton<NativeWindowsService>().
                 AddSingleton<TaskSchedulerService>().

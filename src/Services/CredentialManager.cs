@@ -18,7 +18,7 @@ namespace ServiceCredentials.Services
         private readonly SQLiteDbContext _dbContext;
         private readonly GmsaValidationService _gmsaValidationService;
         private readonly NativeWindowsService.SecurityUtils _securityUtils;
-        private readonly NetworkConnection _networkConnection;
+        private readonly NetworkConnectionManager _networkConnection;
         private bool _isCancelled;
         private readonly object _lockObject = new();
 
@@ -34,7 +34,8 @@ namespace ServiceCredentials.Services
             NativeWindowsService windowsService,
             TaskSchedulerService taskSchedulerService,
             SQLiteDbContext dbContext,
-            GmsaValidationService gmsaValidationService)
+            GmsaValidationService gmsaValidationService,
+            NetworkConnectionManager networkConnection)
         {
             _logger = logger;
             _windowsService = windowsService;
@@ -42,7 +43,7 @@ namespace ServiceCredentials.Services
             _dbContext = dbContext;
             _gmsaValidationService = gmsaValidationService;
             _securityUtils = new NativeWindowsService.SecurityUtils(logger);
-            _networkConnection = new NetworkConnection(logger);
+            _networkConnection = networkConnection;
         }
 
         /// <summary>
@@ -276,23 +277,22 @@ namespace ServiceCredentials.Services
             try
             {
                 // Attempt to establish network connection with credentials
-                var service = services.FirstOrDefault();
+                var firstService = services.FirstOrDefault();
                 // The IPC$ session uses the credentials stored on the first service of the group,
                 // not the new account. Without a stored user name, or if the connection fails, the
                 // remote calls go ahead without this session.
-                if (service != null && !string.IsNullOrEmpty(service.UsernameUsed))
+                if (firstService != null && !string.IsNullOrEmpty(firstService.UsernameUsed))
                 {
                     try
                     {
-                        string networkPath = $"\\\\{computerName}\\IPC$";
-                        string username = !string.IsNullOrEmpty(service.DomainUsed)
-                            ? $"{service.DomainUsed}\\{service.UsernameUsed}"
-                            : service.UsernameUsed;
+                        string username = !string.IsNullOrEmpty(firstService.DomainUsed)
+                            ? $"{firstService.DomainUsed}\\{firstService.UsernameUsed}"
+                            : firstService.UsernameUsed;
 
-                        networkConnectionMade = _networkConnection.ConnectToNetworkResource(
-                            networkPath,
+                        networkConnectionMade = _networkConnection.ConnectToComputer(
+                            computerName,
                             username,
-                            service.PasswordUsed);
+                            firstService.PasswordUsed);
 
                         if (networkConnectionMade)
                         {
@@ -516,8 +516,7 @@ namespace ServiceCredentials.Services
                 {
                     try
                     {
-                        string networkPath = $"\\\\{computerName}\\IPC$";
-                        _networkConnection.DisconnectFromNetworkResource(networkPath);
+                        _networkConnection.DisconnectFromComputer(computerName);
                         _logger.LogInformation("Disconnected from {ComputerName}", computerName);
                     }
                     catch (Exception ex)

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32.TaskScheduler;
+using System.IO;
 using System.Text.RegularExpressions;
+using TriggerCollection = Microsoft.Win32.TaskScheduler.TriggerCollection;
 
 namespace ServiceCredentials.Services
 {
@@ -42,7 +44,7 @@ namespace ServiceCredentials.Services
             try
             {
                 // Create a TaskService instance for the specified computer
-                using (var taskService = new TaskService(computerName, null, null, null, false))
+                using (var taskService = new TaskService(computerName, null, null, (string?)null, false))
                 {
                     // Get a flat list of all tasks recursively
                     var allTasks = new List<Microsoft.Win32.TaskScheduler.Task>();
@@ -280,7 +282,7 @@ namespace ServiceCredentials.Services
             try
             {
                 // Connect to the task service on the specified computer
-                using (var taskService = new TaskService(computerName, null, null, null, false))
+                using (var taskService = new TaskService(computerName, null, null, (string?)null, false))
                 {
                     // Retrieve the specific task by its path
                     var task = taskService.GetTask(taskPath);
@@ -373,7 +375,7 @@ namespace ServiceCredentials.Services
             try
             {
                 // Connect to the task service on the specified computer
-                using (var taskService = new TaskService(computerName, null, null, null, false))
+                using (var taskService = new TaskService(computerName, null, null, (string?)null, false))
                 {
                     // Retrieve the specific task by its path
                     var task = taskService.GetTask(taskPath);
@@ -445,7 +447,7 @@ namespace ServiceCredentials.Services
             try
             {
                 // Connect to the task service on the specified computer
-                using (var taskService = new TaskService(computerName, null, null, null, false))
+                using (var taskService = new TaskService(computerName, null, null, (string?)null, false))
                 {
                     // Retrieve the specific task by its path
                     var task = taskService.GetTask(taskPath);

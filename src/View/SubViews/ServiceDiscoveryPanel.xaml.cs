@@ -1,9 +1,7 @@
 using System.ServiceProcess;
 using System.Windows;
 using Syncfusion.UI.Xaml.Grid;
-using ServiceCredentials.Helpers;
 using ServiceCredentials.Services;
-using ServiceCredentials.ViewModel.Services;
 
 namespace ServiceCredentials.View.SubViews;
 

@@ -2,10 +2,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ServiceCredentials.Model;
-using ServiceCredentials.Presistence;
 using ServiceCredentials.Services;
-using ServiceCredentials.ViewModel.Vmmenu;
 
 namespace ServiceCredentials.View.SubViews;
 
