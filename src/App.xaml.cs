@@ -39,6 +39,11 @@ namespace ServiceCredentials
         public static ServiceProvider ServiceProvider { get; private set; } = null!;
 
         /// <summary>
+        /// gets the main view model singleton, the DataContext MainWindow sets in its XAML
+        /// </summary>
+        public static MainViewModel MainViewModel => ServiceProvider.GetRequiredService<MainViewModel>();
+
+        /// <summary>
         /// gets the location of the database
         /// </summary>
         public static string DbLocation = null!;

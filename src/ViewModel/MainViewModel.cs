@@ -248,6 +248,7 @@ namespace ServiceCredentials.ViewModel
                     LastUsedViewModelId = ActiveVM.ViewModelId;
                     ViewModelList.Add(taskDetailsVM);
                     CreateNewTabButton(detailsViewModel, "Task Details", ButtonTypes.GenerateReport);
+                    SwitchActiveActionsAsync(detailsViewModel);
                 }
                 finally
                 {
