@@ -254,7 +254,7 @@ namespace Syncfusion.Pdf.Grid
 
     public class PdfGridColumn
     {
-        /// <summary>Width in points; 0 shares the free width with the other such columns.</summary>
+        /// <summary>Width in points.</summary>
         public float Width { get; set; }
     }
 
@@ -293,12 +293,8 @@ namespace Syncfusion.Pdf.Grid
         public void Draw(PdfPage page, PointF location)
         {
             float available = page.ClientSize.Width - location.X;
-            float fixedWidth = Columns.Items.Sum(c => c.Width);
-            int freeColumns = Columns.Items.Count(c => c.Width <= 0);
-            float freeWidth = freeColumns > 0 ? Math.Max(0, available - fixedWidth) / freeColumns : 0;
-            float[] widths = Columns.Items.Select(c => c.Width > 0 ? c.Width : freeWidth).ToArray();
-            float scale = Math.Min(1, available / Math.Max(1, widths.Sum()));
-            widths = widths.Select(w => w * scale).ToArray();
+            float scale = Math.Min(1, available / Math.Max(1, Columns.Items.Sum(c => c.Width)));
+            float[] widths = Columns.Items.Select(c => c.Width * scale).ToArray();
 
             float y = location.Y;
             foreach (var header in Headers.Items)

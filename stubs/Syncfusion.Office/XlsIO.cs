@@ -7,10 +7,6 @@ namespace Syncfusion.XlsIO;
 
 public enum ExcelVersion
 {
-    Excel97to2003,
-    Excel2007,
-    Excel2010,
-    Excel2013,
     Excel2016
 }
 

@@ -13,7 +13,6 @@ namespace Syncfusion.Windows.Tools.Controls;
 public class SelectedItemChangedEventArgs : EventArgs
 {
     public object? OldSelectedItem { get; init; }
-    public object? NewSelectedItem { get; init; }
 }
 
 public delegate void SelectedItemChangedEventHandler(object sender, SelectedItemChangedEventArgs e);
@@ -32,8 +31,7 @@ public class TabControlExt : TabControl
         {
             SelectedItemChangedEvent?.Invoke(this, new SelectedItemChangedEventArgs
             {
-                OldSelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null,
-                NewSelectedItem = e.AddedItems.Count > 0 ? e.AddedItems[0] : null
+                OldSelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null
             });
         }
     }
