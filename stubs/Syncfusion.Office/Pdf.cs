@@ -1,10 +1,10 @@
 // Stand-in for the unserved Syncfusion package: the PDF document, graphics and grid API the
-// program calls, writing real PDF files through PdfPig with the standard Helvetica fonts.
+// program calls, writing real PDF files through PdfPig. Helvetica is drawn with the DejaVu Sans
+// fonts in Fonts/ (copied to the output), which hold every character of the WinAnsi set.
 using System.Drawing;
 using Syncfusion.Pdf.Graphics;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 
 namespace Syncfusion.Pdf
@@ -39,8 +39,8 @@ namespace Syncfusion.Pdf
             var key = (font.Family, font.Style);
             if (!_fonts.TryGetValue(key, out var added))
             {
-                Standard14Font standard = font.Style.HasFlag(PdfFontStyle.Bold) ? Standard14Font.HelveticaBold : Standard14Font.Helvetica;
-                added = Builder.AddStandard14Font(standard);
+                string file = font.Style.HasFlag(PdfFontStyle.Bold) ? "DejaVuSans-Bold.ttf" : "DejaVuSans.ttf";
+                added = Builder.AddTrueTypeFont(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Fonts", file)));
                 _fonts[key] = added;
             }
             return added;

@@ -1,7 +1,9 @@
 using ClosedXML.Excel;
 using ServiceCredentials.Models;
 using ServiceCredentials.Services;
+using System.Text.RegularExpressions;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace ServiceCredentials.Tests;
 
@@ -46,6 +48,7 @@ public class ExportServiceTests : IDisposable
     public void PdfAndHtmlShowTheRowsWithMarkupEscaped()
     {
         var rows = Rows();
+        rows.Add(new TargetService { ComputerName = "SRV03", DisplayName = "Dienst für Überwachung – Größe" });
         rows[1].DisplayName = "<Cleanup & Reindex>";
         string pdf = Path.Combine(_folder, "list.pdf");
         string html = Path.Combine(_folder, "list.html");
@@ -55,9 +58,10 @@ public class ExportServiceTests : IDisposable
 
         using (var document = PdfDocument.Open(pdf))
         {
-            string text = string.Join(" ", document.GetPages().Select(page => page.Text));
+            string text = Regex.Replace(string.Join(" ", document.GetPages().Select(page => ContentOrderTextExtractor.GetText(page))), @"\s+", " ");
             Assert.Contains("Service Credentials Manager - Export", text);
             Assert.Contains("SRV02", text);
+            Assert.Contains("Dienst für Überwachung – Größe", text);
             Assert.Equal("Service Credentials Report", document.Information.Title);
         }
         string page = File.ReadAllText(html);
