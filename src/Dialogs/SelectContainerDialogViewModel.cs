@@ -158,10 +158,13 @@ public partial class SelectContainerDialogViewModel : DialogViewModelBase
         try
         {
             // Try to get the current domain
-            System.DirectoryServices.ActiveDirectory.Domain domain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
+            using System.DirectoryServices.ActiveDirectory.Domain domain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
             // Throws when no domain or controller can be reached; the catch below then leaves
             // Containers empty with the error in StatusMessage.
-            this._domainControllerName = domain.FindDomainController().Name;
+            using (System.DirectoryServices.ActiveDirectory.DomainController domainController = domain.FindDomainController())
+            {
+                this._domainControllerName = domainController.Name;
+            }
             using (DirectoryEntry domainEntry = domain.GetDirectoryEntry())
             {
                 // Create root container for the domain

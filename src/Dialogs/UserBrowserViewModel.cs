@@ -125,6 +125,7 @@ public partial class UserBrowserViewModel : DialogViewModelBase
                             });
                         });
                     }
+                    child.Dispose();
                 }
             }
             catch (Exception ex)
@@ -137,8 +138,9 @@ public partial class UserBrowserViewModel : DialogViewModelBase
     }
 
     /// <summary>
-    /// Binds to the domain the computer belongs to. The Name wildcard matches the text anywhere in
-    /// the name, and disabled accounts are excluded.
+    /// Binds to the domain of the user running the program, whose name prefixes each
+    /// DomainAccount. The Name wildcard matches the text anywhere in the name, and disabled
+    /// accounts are excluded.
     /// </summary>
     private async Task SearchDomainUsers()
     {
@@ -147,7 +149,7 @@ public partial class UserBrowserViewModel : DialogViewModelBase
             using var context = new PrincipalContext(ContextType.Domain);
             
             // Create a UserPrincipal for searching
-            var searchPrincipal = new UserPrincipal(context)
+            using var searchPrincipal = new UserPrincipal(context)
             {
                 Name = $"*{SearchText}*",
                 Enabled = true
@@ -155,7 +157,8 @@ public partial class UserBrowserViewModel : DialogViewModelBase
 
             using var searcher = new PrincipalSearcher(searchPrincipal);
             
-            foreach (UserPrincipal result in searcher.FindAll())
+            using var results = searcher.FindAll();
+            foreach (UserPrincipal result in results)
             {
                 if (result != null)
                 {
@@ -169,7 +172,7 @@ public partial class UserBrowserViewModel : DialogViewModelBase
                         var samAccountName = result.SamAccountName;
                         var displayName = result.DisplayName;
                         var upn = result.UserPrincipalName;
-                        var domainName = context.Name;
+                        var domainName = Environment.UserDomainName;
                         var domainAccountName = $"{domainName}\\{samAccountName}";
 
                         Application.Current.Dispatcher.Invoke(() =>
@@ -188,6 +191,7 @@ public partial class UserBrowserViewModel : DialogViewModelBase
                     {
                         _log.LogError(ex, "Error processing user {User}", result.Name);
                     }
+                    result.Dispose();
                 }
             }
 
@@ -199,7 +203,7 @@ public partial class UserBrowserViewModel : DialogViewModelBase
                 // still reports their count.
                 try
                 {
-                    SearchDomainServiceAccounts(context.Name);
+                    SearchDomainServiceAccounts(Environment.UserDomainName);
                 }
                 catch (Exception ex)
                 {

@@ -588,13 +588,17 @@ namespace ServiceCredentials.Services
             {
                 if (service.ServiceState == System.ServiceProcess.ServiceControllerStatus.Running)
                 {
-                    using var sc = new System.ServiceProcess.ServiceController(service.ServiceName, computerName);
+                    var sc = new System.ServiceProcess.ServiceController(service.ServiceName, computerName);
                     // Only services still running now are stopped, so one that stopped after the
                     // list was loaded is not restarted.
                     sc.Refresh(); // Make sure we have the latest status
                     if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                     {
                         servicesToStop.Add(sc);
+                    }
+                    else
+                    {
+                        sc.Dispose();
                     }
                 }
             }
@@ -603,6 +607,7 @@ namespace ServiceCredentials.Services
             foreach (var service in servicesToStop)
             {
                 await StopServiceWithDependencies(service, dependencyGraph, stoppedServices, computerName);
+                service.Dispose();
             }
 
             // Start services in reverse order

@@ -104,6 +104,8 @@ namespace ServiceCredentials.Services
             {
                 using (PdfDocument pdfDoc = new PdfDocument())
                 {
+                    // The 680 points of columns beside the 10-point offset need a landscape page.
+                    pdfDoc.PageSettings.Orientation = PdfPageOrientation.Landscape;
                     // Add a page to the document
                     PdfPage page = pdfDoc.Pages.Add();
                     // The title and date are drawn at fixed points (y = 10 and y = 40), and the

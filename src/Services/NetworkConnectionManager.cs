@@ -73,7 +73,7 @@ namespace ServiceCredentials.Services
                 // Create NETRESOURCE structure for the connection
                 var netResource = new NETRESOURCE
                 {
-                    dwType = RESOURCETYPE_DISK,
+                    dwType = RESOURCETYPE_ANY,
                     lpRemoteName = remoteName
                 };
                 

@@ -308,10 +308,11 @@ namespace ServiceCredentials.Services
                         normalizedUsername = target + "\\" + normalizedUsername.Substring(2);
                     }
 
-                    // Choose the logon type for the task principal
+                    // Choose the logon type for the task principal: without a password a built-in
+                    // account runs as a service account, while a gMSA ("name$") keeps Password.
                     if (password == null)
                     {
-                        definition.Principal.LogonType = TaskLogonType.Password;
+                        definition.Principal.LogonType = normalizedUsername.EndsWith("$") ? TaskLogonType.Password : TaskLogonType.ServiceAccount;
                     }
                     else if (runOnlyIfLoggedOn)
                     {

@@ -340,8 +340,8 @@ namespace ServiceCredentials.ViewModel
 
             if (isClosingActiveVM)
             {
-                var tabNumToActive = LastUsedViewModelId > 0 ? LastUsedViewModelId : HomeViewModelId;
-                SwitchActiveActionsAsync(LastUsedViewModelId > 0 ? LastUsedViewModelId : HomeViewModelId);
+                var tabNumToActive = ViewModelList.Any(x => x.ViewModelId == LastUsedViewModelId) ? LastUsedViewModelId : HomeViewModelId;
+                SwitchActiveActionsAsync(tabNumToActive);
 
                 if (tabNumToActive == HomeViewModelId)
                 {
@@ -393,6 +393,7 @@ namespace ServiceCredentials.ViewModel
             var client = (WebClient)sender;
             client.DownloadProgressChanged -= OnDownloadProgressChanged;
             client.DownloadFileCompleted -= OnDownloadComplete;
+            client.Dispose();
 
             if (e.Error is not null || e.Cancelled)
             {

@@ -16,8 +16,19 @@ namespace Syncfusion.Pdf
         public DateTime CreationDate { get; set; }
     }
 
+    public enum PdfPageOrientation
+    {
+        Portrait,
+        Landscape
+    }
+
+    public class PdfPageSettings
+    {
+        public PdfPageOrientation Orientation { get; set; }
+    }
+
     /// <summary>
-    /// A document of A4 pages; positions on a page are points from the top left corner of its
+    /// A document of A4 pages, portrait unless its page settings say otherwise; positions on a page are points from the top left corner of its
     /// area inside a 40 point margin.
     /// </summary>
     public sealed class PdfDocument : IDisposable
@@ -33,6 +44,7 @@ namespace Syncfusion.Pdf
 
         public PdfPageCollection Pages { get; }
         public PdfDocumentInformation DocumentInformation { get; } = new();
+        public PdfPageSettings PageSettings { get; } = new();
 
         internal PdfDocumentBuilder.AddedFont FontFor(PdfFont font)
         {
@@ -69,7 +81,7 @@ namespace Syncfusion.Pdf
             _document = document;
         }
 
-        public PdfPage Add() => new(_document, _document.Builder.AddPage(PageSize.A4));
+        public PdfPage Add() => new(_document, _document.Builder.AddPage(PageSize.A4, _document.PageSettings.Orientation == PdfPageOrientation.Portrait));
     }
 
     public class PdfPage

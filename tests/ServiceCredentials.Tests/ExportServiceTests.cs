@@ -63,6 +63,9 @@ public class ExportServiceTests : IDisposable
             Assert.Contains("SRV02", text);
             Assert.Contains("Dienst für Überwachung – Größe", text);
             Assert.Equal("Service Credentials Report", document.Information.Title);
+            // All six columns keep their widths on the page: Status starts 180 + 150 + 60 points after Name.
+            var words = document.GetPage(1).GetWords().ToList();
+            Assert.Equal(390, words.First(w => w.Text == "Status").BoundingBox.Left - words.First(w => w.Text == "Name").BoundingBox.Left, 0.5);
         }
         string page = File.ReadAllText(html);
         Assert.Contains("<td>&lt;Cleanup &amp; Reindex&gt;</td>", page);
