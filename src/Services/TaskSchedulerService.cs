@@ -196,10 +196,10 @@ namespace ServiceCredentials.Services
                 var tasksCollection = scheduler.GetType().InvokeMember("GetTasks", System.Reflection.BindingFlags.InvokeMethod, null, scheduler, new object[] { 0 });
                 // This holds the collection's Type, and Count and Item are read through it by
                 // reflection.
-                var enumerator = tasksCollection.GetType();
+                var collectionType = tasksCollection.GetType();
                 
                 // Get the count of tasks and iterate through each one
-                int count = (int)enumerator.InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, tasksCollection, null);
+                int count = (int)collectionType.InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, tasksCollection, null);
                 
                 for (int j = 0; j < count; j++)
                 {
@@ -208,7 +208,7 @@ namespace ServiceCredentials.Services
                     try
                     {
                         // Get the current task object
-                        object task = enumerator.InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, tasksCollection, new object[] { j });
+                        object task = collectionType.InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, tasksCollection, new object[] { j });
                         var taskType = task.GetType();
                         
                         // Extract task properties using reflection
