@@ -164,7 +164,7 @@ namespace ServiceCredentials.Services
                 }
 
                 // Organize services by computer
-                Dictionary<string, List<TargetService>> serversByComputer = services
+                Dictionary<string, List<TargetService>> servicesByComputer = services
                     .GroupBy(s => s.ComputerName)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
@@ -173,7 +173,7 @@ namespace ServiceCredentials.Services
                 var tasks = new List<Task>();
 
                 // Process each computer
-                foreach (var computerGroup in serversByComputer)
+                foreach (var computerGroup in servicesByComputer)
                 {
                     // Cancellation only stops launching further computers. Computers already
                     // started run on and mark their remaining services "Cancelled". Services on
