@@ -135,7 +135,7 @@ namespace ServiceCredentials.ViewModel
         private int LastUsedViewModelId = -1;
         private int SettingsViewModelId;
         private int UpdateCredentialsViewModelId;
-        private int detailsViewModel = 400;
+        private int detailsViewModelId = 400;
 
         public MainViewModel(
 
@@ -240,15 +240,15 @@ namespace ServiceCredentials.ViewModel
                 await Task.Delay(50);
                 try
                 {
-                    detailsViewModel++;
+                    detailsViewModelId++;
                     TaskDetailsViewModel taskDetailsVM = App.ServiceProvider.GetRequiredService<TaskDetailsViewModel>();
-                    taskDetailsVM.ViewModelId = detailsViewModel;                    
+                    taskDetailsVM.ViewModelId = detailsViewModelId;                    
                     await taskDetailsVM.Initialize(taskPath, computerName);
 
                     LastUsedViewModelId = ActiveVM.ViewModelId;
                     ViewModelList.Add(taskDetailsVM);
-                    CreateNewTabButton(detailsViewModel, "Task Details", ButtonTypes.GenerateReport);
-                    SwitchActiveActionsAsync(detailsViewModel);
+                    CreateNewTabButton(detailsViewModelId, "Task Details", ButtonTypes.GenerateReport);
+                    SwitchActiveActionsAsync(detailsViewModelId);
                 }
                 finally
                 {
