@@ -130,14 +130,14 @@ namespace ServiceCredentials.View
                 Width = 22
             };
 
-            Binding binding2 = new Binding("CloseTabCommand")
+            Binding closeBinding = new Binding("CloseTabCommand")
             {
                 Source = this.DataContext
             };
             // The same id is passed to CloseTabCommand, which is expected to raise OnRemoveTab
             // with it.
             closeBtn.CommandParameter = e.ViewModelId;
-            closeBtn.SetBinding(Primitives.ButtonBase.CommandProperty, binding2);
+            closeBtn.SetBinding(Primitives.ButtonBase.CommandProperty, closeBinding);
 
             stackPanel.Children.Add(radioButton);
             stackPanel.Children.Add(closeBtn);
