@@ -31,7 +31,7 @@ namespace ServiceCredentials.ViewModel
     public class RemoveTabEventArgs : EventArgs
     {
         public int ActionViewModelId { get; set; }
-        public int NewProfielId { get; set; }
+        public int NewProfileId { get; set; }
     }
     public class NewTabEventArgs : EventArgs
     {
