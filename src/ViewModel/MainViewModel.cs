@@ -334,7 +334,6 @@ namespace ServiceCredentials.ViewModel
             // Remove the ViewModel from the ViewModelList
             var viewModelToClose = ViewModelList.FirstOrDefault(x => x.ViewModelId == id);
             ViewModelList.Remove(viewModelToClose);
-            viewModelToClose = null;
 
             OnRemoveTab?.Invoke(null, new RemoveTabEventArgs { ActionViewModelId = id });
 
@@ -375,9 +374,7 @@ namespace ServiceCredentials.ViewModel
             CanInstall = false;
             IsInstalling = true;
 
-            var updateFileName = string.Empty;
-
-            updateFileName = "ServiceCredentials_" + UpdateVersion + ".exe";
+            var updateFileName = "ServiceCredentials_" + UpdateVersion + ".exe";
             var updateURL = new Uri("https://www.syverio.example/download/" + updateFileName);
             var updatePath = Path.Combine(Path.GetTempPath(), updateFileName);
 
